@@ -60,7 +60,7 @@ namespace Brivanex.Internet
 
 			// download our xml file and get the string version
 			byte[] b = _wc.DownloadData( applicationXmlUrl );
-			xml = System.Text.Encoding.ASCII.GetString(b, 0, b.Length);
+			xml = System.Text.Encoding.UTF8.GetString(b, 0, b.Length);
 
 			// create our filesToUnzip list
 			filesToUnzip = new ArrayList();
@@ -103,8 +103,9 @@ namespace Brivanex.Internet
 						foreach (XmlNode n in nl)
 						{
 							string build = n.Attributes["build"].InnerText;
-							int buildNo = System.Convert.ToInt32( build.Replace( ".", "" ) );
-							if (buildNo > System.Convert.ToInt32(buildNumber.Replace(".", "")))
+							// compare part by part, a missing part counting as 0 (2.0 is above 1.9.5)
+							Version buildNo = new Version( string.Join( ".", ( build + ".0.0.0" ).Split( '.' ), 0, 4 ) );
+							if (buildNo > new Version( string.Join( ".", ( buildNumber + ".0.0.0" ).Split( '.' ), 0, 4 ) ))
 							{
 								updatesFound = updatesFound + 1;
 								tmpArray.Add( n.Attributes["download"].InnerText );
@@ -137,12 +138,15 @@ namespace Brivanex.Internet
 
 		public bool Download( string url )
 		{
+			Stream s = null;
+			FileStream fs = null;
+			WebResponse webResp = null;
 			try
 			{
-				Stream s = _wc.OpenRead(url);
+				s = _wc.OpenRead(url);
 				string localPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\" + System.Guid.NewGuid() + ".zip";
 
-				FileStream fs = new FileStream( localPath, FileMode.CreateNew, FileAccess.Write );
+				fs = new FileStream( localPath, FileMode.CreateNew, FileAccess.Write );
 
 				// create our buffer and counters
 				byte[] buf = new byte[1024];
@@ -151,7 +155,7 @@ namespace Brivanex.Internet
 
 				// GET THE TOTAL FILE SIZE
 				WebRequest webRequest = WebRequest.Create(url);
-				WebResponse webResp = webRequest.GetResponse();
+				webResp = webRequest.GetResponse();
 
 				SoftwareUpdateEventArgs eArgs = new SoftwareUpdateEventArgs();
 				eArgs.totalDownloadSize = Convert.ToInt32( webResp.ContentLength );
@@ -182,6 +186,10 @@ namespace Brivanex.Internet
 			}
 			catch (Exception errMsg)
 			{
+				// release what was opened before the failure
+				if( fs != null ) fs.Close();
+				if( s != null ) s.Close();
+				if( webResp != null ) webResp.Close();
 				throw errMsg;
 			}
 		}
@@ -216,6 +224,7 @@ namespace Brivanex.Internet
 				if( File.Exists( file ) )
 					File.Delete( file );
 			}
+			filesToUnzip.Clear();
 		}
 
 		public string GetAssemblyFileVersion( string filename )

@@ -15,7 +15,7 @@ using Xunit;
 
 public class SoftwareUpdateTests
 {
-	const string List = "<software><application id='app'><release build='1.0.0.0' download='old'/><release build='1.3.0.0' download='a'/><release build='1.4.0.0' download='b'/></application><application id='other'><release build='9.0.0.0' download='c'/></application></software>";
+	const string List = "<software><application id='app'><release build='1.0.0.0' download='old'/><release build='1.3.0.0' download='a'/><release build='1.4.0.0' download='b'/></application><application id='other'><release build='2.0' download='c'/></application></software>";
 	readonly string dir = Directory.CreateDirectory( Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString() ) ).FullName;
 
 	SoftwareUpdate Open( string list )
@@ -58,8 +58,9 @@ public class SoftwareUpdateTests
 			Assert.Equal( 2, found );
 			Assert.False( su.IsNewVersionAvailable( "missing", "1.2.0.0", out found, out urls ) );
 			Assert.Equal( 0, found );
+			Assert.True( su.IsNewVersionAvailable( "other", "1.9.5", out found, out urls ) );
 		} );
-		Assert.Equal( new[] { "Trial version", "Trial version" }, boxes );
+		Assert.Equal( new[] { "Trial version", "Trial version", "Trial version" }, boxes );
 	}
 
 	[Fact]
@@ -115,6 +116,10 @@ public class SoftwareUpdateTests
 		su.ApplyEngineUpdates( dir + "/app/updater.exe" );
 		Assert.True( File.Exists( dir + "/app/new.bin" ) );
 		Assert.False( File.Exists( zip ) );
+		// a second download is applied on its own
+		Download( su );
+		su.ApplyEngineUpdates( dir + "/app/updater.exe" );
+		Assert.Empty( Directory.GetFiles( home, "*.zip" ).Except( before ) );
 		Assert.ThrowsAny<WebException>( () => su.Download( new Uri( dir + "/missing.zip" ).AbsoluteUri ) );
 	}
 
